@@ -11,7 +11,7 @@ function Get-DatabaseOfType([string]$Type, [string]$Server, [bool]$Status)
 {
     foreach ($db in Read-DatabaseFile)
     {
-        if ($db.Type -eq $Type -and (-not $Server -or $db.Server -eq $Server))
+        if ($db.Type -eq $Type -and $db.Server -eq $Server)
         {
             # Without -Status the server does not report the live Mounted state.
             [pscustomobject]@{
