@@ -18,18 +18,18 @@ namespace System.Diagnostics
     /// </summary>
     public static class EventLog
     {
-        private static readonly Dictionary<string, string> m_Sources = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> m_Sources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static bool SourceExists(string source)
         {
             lock (m_Sources)
-                return m_Sources.ContainsKey(source);
+                return m_Sources.Contains(source);
         }
 
         public static void CreateEventSource(string source, string logName)
         {
             lock (m_Sources)
-                m_Sources.Add(source, logName);
+                m_Sources.Add(source);
         }
 
         public static void WriteEntry(string source, string message, EventLogEntryType type, int eventID)
