@@ -281,10 +281,10 @@ namespace Exch2007NetLibrary
         protected static Collection<PSObject> RunInExchangePipeline(List<object> commands_to_run, string server_name)
         {
             // The runspace used to run the Exchange Management Shell commands.
-            Runspace runspace = GetExchangeRunSpace(server_name);
+            using Runspace runspace = GetExchangeRunSpace(server_name);
 
             // The pipeline to execute the Exchange Management Shell commands.
-            Pipeline pipeline = runspace.CreatePipeline();
+            using Pipeline pipeline = runspace.CreatePipeline();
 
             // Each Exchange Management Shell command is added to the pipeline.
             foreach (object comm in commands_to_run)

@@ -56,7 +56,7 @@ namespace Exch2007NetLibrary
         public IExch2k7Store GetStorageItemByName(string command, string server, string group, string name, string type)
         {
 
-            RunspaceInvoke invoker = GetExchangeRunSpaceInvoke();
+            using RunspaceInvoke invoker = GetExchangeRunSpaceInvoke();
 
             // The script is built as text, so every quoted value passes through
             // EscapeSingleQuoted; the filter matches group and name exactly, e.g. server S, group
@@ -64,7 +64,7 @@ namespace Exch2007NetLibrary
             string methodStr = command + 
                 " -Status "+
                 " -Server '"+EscapeSingleQuoted(server)+ 
-                "' |Where-Object -filterScript {$_.StorageGroupName -eq '"+ EscapeSingleQuoted(group)+
+                "' |Where-Object -filterScript {[string]$_.StorageGroupName -eq '"+ EscapeSingleQuoted(group)+
                 "' -and $_.Name -eq '" + EscapeSingleQuoted(name)+
                 "' }|Sort-Object -Property Name";
 
@@ -98,11 +98,11 @@ namespace Exch2007NetLibrary
         /// </summary>
         protected void SetDefragItemFromPSObject(IExch2k7Store item, PSObject result)
         {
-            // Each property is expected to be present and non-null; a missing one makes ToString
-            // throw.
+            // Each property is expected to be present and non-null, or ToString throws; only a null
+            // StorageGroupName leaves Group empty.
             item.Name = result.Properties["Name"].Value.ToString();
             item.Server = result.Properties["Server"].Value.ToString();
-            item.Group = result.Properties["StorageGroupName"].Value.ToString();
+            item.Group = Convert.ToString(result.Properties["StorageGroupName"].Value);
             item.Mounted = result.Properties["Mounted"].Value.ToString();
             item.EdbFilePath = result.Properties["EdbFilePath"].Value.ToString();
         }
@@ -168,7 +168,7 @@ namespace Exch2007NetLibrary
 
             Runspace runspace = RunspaceFactory.CreateRunspace(config);
                        
-            // The runspace is opened here and is not closed by this class.
+            // The runspace is opened here; the caller closes it.
             runspace.Open();
 
             return runspace;
@@ -191,8 +191,8 @@ namespace Exch2007NetLibrary
         protected Collection<PSObject> RunInExchangePipeline(List<Command> commands_to_run)
         {
 
-            Runspace runspace =GetExchangeRunSpace();
-            Pipeline pipeline = runspace.CreatePipeline();
+            using Runspace runspace =GetExchangeRunSpace();
+            using Pipeline pipeline = runspace.CreatePipeline();
 
             foreach (Command command in commands_to_run)
             {

@@ -6,9 +6,9 @@ using System.Management.Automation.Runspaces;
 namespace System.Management.Automation
 {
     /// <summary>
-    /// Runs script text in a given runspace.
+    /// Runs script text in a given runspace, and closes that runspace when disposed.
     /// </summary>
-    public class RunspaceInvoke
+    public class RunspaceInvoke : IDisposable
     {
         private readonly Runspace m_Runspace;
 
@@ -28,6 +28,11 @@ namespace System.Management.Automation
                 shell.AddScript(script);
                 return shell.Invoke();
             }
+        }
+
+        public void Dispose()
+        {
+            m_Runspace.Dispose();
         }
     }
 }

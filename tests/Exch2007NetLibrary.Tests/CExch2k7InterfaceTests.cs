@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
 using Exch2007NetLibrary;
 using Xunit;
 
@@ -29,6 +31,33 @@ namespace Exch2007NetLibrary.Tests
             File.Delete(m_Data);
         }
 
+        /// <summary>
+        /// How many more runspaces are open after the call than before it. No garbage collection
+        /// runs in between, so a runspace that the call leaves open is still counted.
+        /// </summary>
+        private static int RunspacesLeftOpen(Action call)
+        {
+            Assert.True(GC.TryStartNoGCRegion(200000000));
+            try
+            {
+                int before = OpenRunspaces();
+                call();
+                return OpenRunspaces() - before;
+            }
+            finally
+            {
+                GC.EndNoGCRegion();
+            }
+        }
+
+        private static int OpenRunspaces()
+        {
+            using (PowerShell shell = PowerShell.Create())
+            {
+                return shell.AddCommand("Get-Runspace").Invoke().Count(r => ((Runspace)r.BaseObject).RunspaceStateInfo.State == RunspaceState.Opened);
+            }
+        }
+
         [Fact]
         public void ListsFoldersFirstThenMailboxesEachByName()
         {
@@ -38,6 +67,17 @@ namespace Exch2007NetLibrary.Tests
             Assert.Equal(new[] { "folder", "mailbox", "mailbox", "mailbox" }, stores.Select(s => s.Type));
             Assert.Equal("Second Storage Group", stores[1].Group);
             Assert.Equal(4, m_Exchange.GetDataStoreCount("EXCH1"));
+            Assert.Equal(0, RunspacesLeftOpen(() => m_Exchange.GetAllDataStores("EXCH1")));
+        }
+
+        [Fact]
+        public void ListsAndFindsServerWithoutStorageGroups()
+        {
+            var stores = m_Exchange.GetAllDataStores("EXCH2");
+
+            Assert.Equal(new[] { "Public Folders 2010", "Archive", "Sales" }, stores.Select(s => s.Name));
+            Assert.All(stores, s => Assert.Equal("", s.Group));
+            Assert.Equal("Sales", m_Exchange.GetByName("EXCH2", "", "Sales").Name);
         }
 
         [Fact]
@@ -67,6 +107,7 @@ namespace Exch2007NetLibrary.Tests
             Assert.Equal("folder", store.Type);
             Assert.Equal("EXCH1", store.Server);
             Assert.Equal("True", store.Mounted);
+            Assert.Equal(0, RunspacesLeftOpen(() => m_Exchange.GetByName("EXCH1", "First Storage Group", "Public Folder Database")));
         }
 
         [Fact]
@@ -123,6 +164,7 @@ namespace Exch2007NetLibrary.Tests
             Assert.Equal(new[] { "Public Folders 2010", "Archive", "Sales" }, stores.Select(s => s.Name));
             Assert.All(stores, s => Assert.Equal("", s.Group));
             Assert.Equal("7.25 MB", stores[1].AvailableNewMailboxSpace);
+            Assert.Equal(0, RunspacesLeftOpen(() => m_Exchange.GetAllDataStores("EXCH2")));
         }
 
         [Fact]
@@ -144,7 +186,7 @@ namespace Exch2007NetLibrary.Tests
             Console.SetError(log);
             try
             {
-                Assert.Throws<ArgumentException>(() => m_Exchange.MountDatabaseByName("EXCH2", "", "Nowhere"));
+                Assert.Equal(0, RunspacesLeftOpen(() => Assert.Throws<ArgumentException>(() => m_Exchange.MountDatabaseByName("EXCH2", "", "Nowhere"))));
             }
             finally
             {
