@@ -241,7 +241,7 @@ namespace Exch2007NetLibrary
           SecureString secPW = new SecureString();
           foreach (char chr in password)   
               secPW.AppendChar(chr);
-          return new PSCredential(user, secPW); ;
+          return new PSCredential(user, secPW);
         }
 
         protected static void SetDefragItemFromPSObject(IExch2k7Store item, PSObject result)
@@ -249,15 +249,15 @@ namespace Exch2007NetLibrary
             // Name, Server, Mounted, EdbFilePath and AvailableNewMailboxSpace must be present and
             // non-null, or this throws. Only StorageGroupName may be missing, which leaves Group
             // empty.
-            item.Name = ((PSMemberInfo)result.Properties["Name"]).Value.ToString();
-            item.Server = ((PSMemberInfo)result.Properties["Server"]).Value.ToString();
-            if ((result.Properties["StorageGroupName"] == null) || (((PSMemberInfo)result.Properties["StorageGroupName"]).Value == null))
+            item.Name = result.Properties["Name"].Value.ToString();
+            item.Server = result.Properties["Server"].Value.ToString();
+            if ((result.Properties["StorageGroupName"] == null) || (result.Properties["StorageGroupName"].Value == null))
                 item.Group = "";
             else
-                item.Group = ((PSMemberInfo)result.Properties["StorageGroupName"]).Value.ToString();
-            item.Mounted = ((PSMemberInfo)result.Properties["Mounted"]).Value.ToString();
-            item.EdbFilePath = ((PSMemberInfo)result.Properties["EdbFilePath"]).Value.ToString();
-            item.AvailableNewMailboxSpace = ((PSMemberInfo)result.Properties["AvailableNewMailboxSpace"]).Value.ToString();
+                item.Group = result.Properties["StorageGroupName"].Value.ToString();
+            item.Mounted = result.Properties["Mounted"].Value.ToString();
+            item.EdbFilePath = result.Properties["EdbFilePath"].Value.ToString();
+            item.AvailableNewMailboxSpace = result.Properties["AvailableNewMailboxSpace"].Value.ToString();
         }
 
         protected static Runspace GetExchangeRunSpace(string server_name)
