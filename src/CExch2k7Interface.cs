@@ -150,37 +150,31 @@ namespace Exch2007NetLibrary
         }
         protected IExch2k7Store GetStorageItemByName(string command, string server, string group, string name, string type)
         {
-            IExch2k7Store mbox;
             if (m_2010.IsSet() == false)
             {
                 try
                 {
-                    mbox = m_2007.GetStorageItemByName(command, server, group, name,type);
-                    return mbox;
+                    return m_2007.GetStorageItemByName(command, server, group, name,type);
                 }
                 catch (Exception)
                 {
                 }
             }
-            mbox = m_2010.GetStorageItemByName(command, server, group, name, type);
-            return mbox;
+            return m_2010.GetStorageItemByName(command, server, group, name, type);
         }
         protected List<IExch2k7Store> GetAllSubStoreImpl(string command, string server, string type)
         {
-            List<IExch2k7Store> ret;
             if (m_2010.IsSet() == false)
             {
                 try
                 {
-                    ret = m_2007.GetAllSubStoreImpl(command, server, type);
-                    return ret;
+                    return m_2007.GetAllSubStoreImpl(command, server, type);
                 }
                 catch (Exception)
                 {
                 }
             }
-            ret = m_2010.GetAllSubStoreImpl(command, server, type);
-            return ret;
+            return m_2010.GetAllSubStoreImpl(command, server, type);
         }
     }
 
@@ -205,12 +199,11 @@ namespace Exch2007NetLibrary
         }
         public void  DisMountHelper(string command, string server, string group, string name)
         {
-            SwitchParameter DisMountForce = new SwitchParameter(false);
             List<object> commands_to_run = new List<object>();
             // Only the name identifies the database; group is not sent. -Confirm:$false keeps the
             // remote command from waiting for a prompt nobody can answer.
             commands_to_run.Add(MakeCommandIntoRemoteCommand(command + " -Identity '" + QuoteLiteral(name) + "' -Confirm:$false", server, m_User, m_Password));
-            Collection<PSObject> result = RunInExchangePipeline(commands_to_run, server);
+            RunInExchangePipeline(commands_to_run, server);
         }
 
         protected static string QuoteLiteral(string value)
@@ -273,9 +266,7 @@ namespace Exch2007NetLibrary
 
         protected static RunspaceInvoke GetExchangeRunSpaceInvoke(string server_name)
         {
-            RunspaceInvoke runspace_invoke = new RunspaceInvoke(GetExchangeRunSpace(server_name));
-
-            return runspace_invoke;
+            return new RunspaceInvoke(GetExchangeRunSpace(server_name));
         }
 
         protected static Collection<PSObject> RunInExchangePipeline(List<object> commands_to_run, string server_name)

@@ -46,7 +46,7 @@ namespace Exch2007NetLibrary
 
             // Errors raised by the dismount surface as the exception thrown from
             // RunInExchangePipeline; the returned objects are not used.
-            Collection<PSObject> results = RunInExchangePipeline(commands);
+            RunInExchangePipeline(commands);
 
         }
 
@@ -163,7 +163,7 @@ namespace Exch2007NetLibrary
             PSSnapInException warning;
             // The Exchange snap-in must be loaded before the runspace is created, otherwise the
             // Exchange cmdlets are not found.
-            PSSnapInInfo info = config.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
+            config.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
 
 
             Runspace runspace = RunspaceFactory.CreateRunspace(config);
@@ -181,8 +181,7 @@ namespace Exch2007NetLibrary
         /// </summary>
         protected RunspaceInvoke GetExchangeRunSpaceInvoke()
         {
-            RunspaceInvoke invoker = new RunspaceInvoke(GetExchangeRunSpace());
-            return invoker;
+            return new RunspaceInvoke(GetExchangeRunSpace());
         }
 
         /// <summary>
