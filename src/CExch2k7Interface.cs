@@ -4,8 +4,6 @@ using System.Linq;
 
 namespace Exch2007NetLibrary
 {
-    using System;
-    using System.Collections.Generic;
     using System.Runtime.InteropServices;
     using System.Text.RegularExpressions;
 
