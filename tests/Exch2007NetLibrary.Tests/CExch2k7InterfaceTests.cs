@@ -12,7 +12,7 @@ using Xunit;
 namespace Exch2007NetLibrary.Tests
 {
     /// <summary>
-    /// The library's jobs through CExch2k7Interface, on a copy of stubs/Exchange/databases.json.
+    /// What the library does, through CExch2k7Interface, on a copy of stubs/Exchange/databases.json.
     /// EXCH1 has storage groups and is served by the local snap-in path; EXCH2 has none.
     /// </summary>
     public class CExch2k7InterfaceTests : IDisposable
